@@ -150,6 +150,20 @@ namespace Tests
         }
 
         [Fact]
+        public void SmBiosTableCutInsideAModuleKeepsTheModulesBeforeIt()
+        {
+            JObject wmi = Sample();
+            JToken table = wmi["root\\wmi"]["MSSmBios_RawSMBiosTables"][0];
+            // Ends just past the header of the second memory device, at byte 90.
+            table["SmBiosData"] = new JArray(table["SmBiosData"].Take(94));
+
+            List<MemoryPhysicalDataClass> records = Run(wmi);
+
+            Assert.Equal((byte?)2, records[0].Ranks);
+            Assert.Null(records[1].Ranks);
+        }
+
+        [Fact]
         public void RowThatDoesNotConvertDropsThatModuleAlone()
         {
             JObject wmi = Sample();

@@ -106,10 +106,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.MemoryPhysical
                     mpdc.Speed = dataQuery.ReadUint("Speed");
                     mpdc.TotalWidth = dataQuery.ReadUshort("TotalWidth");
                     mpdc.TypeDetail = dataQuery.ReadUshort("TypeDetail");
-                    // Exact, untrimmed serial match, where the first structure with that serial
-                    // wins. Gives 0 when SMBIOS data is missing and null when it loaded but has no
-                    // such serial.
-                    mpdc.Ranks = lstMemoryData != null ? lstMemoryData.Where(x => x.SerialNumber == mpdc.MemorySn).Select(i => i.Attribute).FirstOrDefault() : 0;
+                    // Trimmed serial match, as for the bank label, where the first structure with
+                    // that serial wins. Gives 0 when SMBIOS data is missing and null when it loaded
+                    // but has no such serial.
+                    mpdc.Ranks = lstMemoryData != null ? lstMemoryData.Where(x => x.SerialNumber?.Trim() == mpdc.MemorySn?.Trim()).Select(i => i.Attribute).FirstOrDefault() : 0;
                     // Queried again for each module, so every record carries the same total.
                     mpdc.TotalSlots = GetTotalSlots();
 

@@ -21,6 +21,8 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.MemoryPhysical
                 foreach (int i in iList)
                 {
                     MemoryDeviceTable memoryDeviceTable = (MemoryDeviceTable)Table.BuildTable(data, i + 2);
+                    if (memoryDeviceTable == null)
+                        continue;
                     MemoryData memoryData = new MemoryData();
                     memoryData.BankLocator = memoryDeviceTable.BankLocator;
                     memoryData.DeviceLocator = memoryDeviceTable.DeviceLocator;
@@ -207,7 +209,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.MemoryPhysical
                     ++offset;
                 }
 
-                if (offset < 0 || offset >= mFormattedSize - 1)
+                if (offset < 0 || offset >= mFormattedSize)
                     return null;
 
                 byte bits = sDataBytes[mBaseOffset + offset];
