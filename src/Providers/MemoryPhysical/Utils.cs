@@ -14,7 +14,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.MemoryPhysical
         internal static List<MemoryData> GetSmBiosMemoryData(byte[] data)
         {
             List<MemoryData> listMemoryData = new List<MemoryData>();
-            byte[] pattern = new byte[] { 0x00, 0x00, 0x11 };
+            byte[] pattern = new byte[] { 0x00, 0x00, (byte)TableTypes.MemoryDevice };
             List<int> iList = Search(data, pattern);
             if (iList.Count > 0)
             {
